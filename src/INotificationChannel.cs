@@ -1,0 +1,7 @@
+namespace Talneren.Sender.BpmSmsIntegration
+{
+	public interface INotificationChannel
+	{
+		void PostMessage(string senderName, object message);
+	}
+}
