@@ -11,6 +11,8 @@ namespace Talneren.Sender.BpmSmsIntegration
     /// </summary>
     public static class BpmConstants
     {
+        public static readonly string Logger = "SmsSenderLog";
+
         public static class Schema
         {
             public static readonly string Account = "Account";
@@ -44,6 +46,7 @@ namespace Talneren.Sender.BpmSmsIntegration
             public static readonly Guid Rejected = new Guid("E0CB308E-AE9B-4FA9-91AE-4BBFAABBE0DA");
             public static readonly Guid Forbidden = new Guid("33C44372-DEB1-4745-9A76-5A6BDD9AC21B");
             public static readonly Guid PhoneIsEmpty = new Guid("8C0A8411-D27A-472D-96F2-2F5DB44AD23A");
+            public static readonly Guid HasRead = new Guid("5E0D6C1B-3F57-4B8A-9C2E-7A41D0B6F913");
         }
 
         public static class CommunicationType

@@ -44,6 +44,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 					connection.SetSendingErrorHandler(new SendingErrorHandler(_handlerConfiguration));
 					connection.SetSuccessSentHandler(new SuccessSentHandler(_handlerConfiguration));
 					connection.SetDeliveryNotificationHandler(new DeliveryHandler(_handlerConfiguration));
+					connection.SetReadHandler(new ReadHandler(_handlerConfiguration));
 					connection.Open();
 				}
 				catch (Exception exception)
@@ -71,6 +72,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 					connection.SetSendingErrorHandler(new SendingErrorHandler(_handlerConfiguration));
 					connection.SetSuccessSentHandler(new SuccessSentHandler(_handlerConfiguration));
 					connection.SetDeliveryNotificationHandler(new DeliveryHandler(_handlerConfiguration));
+					connection.SetReadHandler(new ReadHandler(_handlerConfiguration));
 					connection.Open();
 				}
 			}

@@ -2,6 +2,7 @@ using Terrasoft.Core;
 using Terrasoft.Messaging.Common;
 using Talneren.Sender.BpmSmsIntegration;
 using Talneren.Sender.BpmSmsIntegration.Entities;
+using Talneren.Sender.Smpp;
 
 namespace Talneren.Sender.BpmSmsIntegration.Handlers
 {
@@ -77,6 +78,12 @@ namespace Talneren.Sender.BpmSmsIntegration.Handlers
 				var sendMessage = new UpdateStatusMessage { BulkId = message.BulkId, StatusId = BpmConstants.BulkStatus.Sent };
 				NotificationChannel.PostMessage(_userConnection, "BpmSmsIntegrationHandler", sendMessage);
 			}
+		}
+
+		public void Read(SimpleTextMessage smsMessage)
+		{
+			var message = (BulkTextMessage)smsMessage;
+			_statusUpdater.UpdateAudienceStatus(message.AudienceId, BpmConstants.SmsStatus.HasRead);
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using Talneren.Sender.BpmSmsIntegration;
 using Talneren.Sender.BpmSmsIntegration.Entities;
+using Talneren.Sender.Smpp;
 
 namespace Talneren.Sender.BpmSmsIntegration.Handlers
 {
@@ -31,6 +32,11 @@ namespace Talneren.Sender.BpmSmsIntegration.Handlers
 		{
 			var message = (ContactTextMessage)bpmMessage;
 			_statusUpdater.UpdateContactSmsStatus(message.ContactSmsId, BpmConstants.SmsStatus.Sent);
+		}
+
+		public void Read(SimpleTextMessage smsMessage)
+		{
+			// do nothing
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using Talneren.Sender.BpmSmsIntegration.Entities;
+using Talneren.Sender.Smpp;
 using Terrasoft.Core;
 using Terrasoft.Messaging.Common;
 
@@ -35,6 +36,11 @@ namespace Talneren.Sender.BpmSmsIntegration.Handlers
 			var message = (BulkTextMessage)bpmMessage;
 			var updateMessage = new UpdateStatusMessage { BulkId = message.BulkId, StatusId = BpmConstants.SmsStatus.Sent };
 			NotificationChannel.PostMessage(_userConnection, "BpmSmsIntegrationHandler", updateMessage);
+		}
+
+		public void Read(SimpleTextMessage smsMessage)
+		{
+			// do nothing
 		}
 	}
 }
