@@ -399,7 +399,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 						// which of several same-type rows is kept is therefore not fixed.
 						if (!useAllNumbers)
 						{
-							usingNumberTypes -= currentNumberType;
+							usingNumberTypes &= ~currentNumberType;
 						}
 					}
 				}
