@@ -29,7 +29,7 @@ namespace Talneren.Sender.BpmSmsIntegration.Zagruzka
 			string buttonLink = viberSettings.ButtonUrl;
 
 			string url =
-				$"http://lk.zagruzka.com:9080/{Encode(login)}" +
+				$"{viberSettings.ServiceUrl}/{Encode(login)}" +
 				$"?serviceId={Encode(login)}" +
 				$"&pass={Encode(password)}" +
 				$"&message={Encode(message)}" +

@@ -8,6 +8,7 @@ namespace Talneren.Sender.BpmSmsIntegration.Zagruzka
 		public System.Guid Image { get; set; }
 		public string ImageUrl { get; set; }
 		public ViberAuthData AuthData { get; set; }
+		public string ServiceUrl { get; set; } = "http://lk.zagruzka.com:9080";
 
 	}
 }
