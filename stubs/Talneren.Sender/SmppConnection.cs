@@ -188,7 +188,7 @@ namespace Talneren.Sender.Smpp
 				{
 					Submit(stream, message);
 				}
-				catch (IOException)
+				catch (Exception exception) when (exception is IOException || exception is ObjectDisposedException)
 				{
 					return;
 				}
