@@ -6,6 +6,7 @@
 //   --read: recipients read their messages, so a READ receipt follows each DELIVRD one.
 'use strict';
 const smpp = require('smpp');
+smpp.encodings.default = 'LATIN1'; // data_coding 0 as the sender library writes it: ASCII bytes, not GSM 03.38
 
 const args = process.argv.slice(2);
 function option(name) {
