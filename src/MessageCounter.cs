@@ -11,6 +11,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 	/// </summary>
 	public class MessageCounter
 	{
+		private readonly object _sync = new object();
 		public int Total { get; set; }
 		public int Send { get; private set; }
 		public int Delivered { get; private set; }
@@ -20,15 +21,24 @@ namespace Talneren.Sender.BpmSmsIntegration
 
 		public int IncSend()
 		{
-			return ++Send;
+			lock (_sync)
+			{
+				return ++Send;
+			}
 		}
 		public int IncDelivered()
 		{
-			return ++Delivered;
+			lock (_sync)
+			{
+				return ++Delivered;
+			}
 		}
 		public int IncNotDelivered()
 		{
-			return ++NotDelivered;
+			lock (_sync)
+			{
+				return ++NotDelivered;
+			}
 		}
 		public void Reset()
 		{
@@ -45,7 +55,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 		/// One counter per mailing Id, kept for the life of the process. Reset zeroes the values
 		/// but keeps the entry in the dictionary.
 		/// </summary>
-		static readonly IDictionary<Guid, MessageCounter> Counters = new ConcurrentDictionary<Guid, MessageCounter>();
+		static readonly ConcurrentDictionary<Guid, MessageCounter> Counters = new ConcurrentDictionary<Guid, MessageCounter>();
 
 		public static MessageCounter GetCounter(Guid bulkId)
 		{
@@ -55,8 +65,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 				return counter;
 			}
 			var newCounter = new MessageCounter();
-			Counters.Add(bulkId, newCounter);
-			return newCounter;
+			return Counters.GetOrAdd(bulkId, newCounter);
 		}
 	}
 }

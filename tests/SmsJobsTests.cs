@@ -202,5 +202,23 @@ namespace Talneren.Sender.BpmSmsIntegration.Tests
 
 			WaitUntil(() => AudienceStatus(audience) == BpmConstants.SmsStatus.HasRead, "the message read");
 		}
+
+		[Fact]
+		public void BulkCounter_CountsReceiptsThatArriveOnSeveralThreadsAtOnce()
+		{
+			var counter = MessageCounterFactory.GetCounter(Guid.NewGuid());
+			counter.Total = 2000000;
+
+			System.Threading.Tasks.Parallel.For(0, 4, thread =>
+			{
+				for (var i = 0; i < counter.Total / 4; i++)
+				{
+					counter.IncSend();
+					counter.IncDelivered();
+				}
+			});
+
+			Assert.True(counter.IsAllProcessed && counter.IsAllFinished);
+		}
 	}
 }
