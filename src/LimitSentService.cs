@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Common.Logging;
 using Talneren.Sender.BpmSmsIntegration.Entities;
 using Terrasoft.Core;
 using Terrasoft.Core.DB;
@@ -14,6 +15,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 	public class LimitSentService
 	{
 		private readonly UserConnection _userConnection;
+		private readonly ILog _commonLogger = LogManager.GetLogger(BpmConstants.Logger);
 
 		public LimitSentService(UserConnection userConnection)
 		{
@@ -36,8 +38,9 @@ namespace Talneren.Sender.BpmSmsIntegration
 				}
 				insert.Execute();
 			}
-			catch
+			catch (Exception ex)
 			{
+				_commonLogger.Error(ex);
 			}
 		}
 
