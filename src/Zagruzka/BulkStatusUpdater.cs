@@ -44,7 +44,7 @@ namespace Talneren.Sender.BpmSmsIntegration.Zagruzka
 
 					if (bulkStatusChecker.IsAllFinished)
 					{
-                        _statusUpdater.UpdateBulkStatus(ptag, BpmConstants.BulkStatus.Closed, false);
+                        _statusUpdater.UpdateBulkStatus(ptag, BpmConstants.BulkStatus.Closed);
 
 						var updateStatusMessage = new UpdateStatusMessage
 						{
