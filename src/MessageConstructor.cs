@@ -20,9 +20,9 @@ namespace Talneren.Sender.BpmSmsIntegration
 			var result = Regex.Replace(phoneNumber, @"\D", "");
 			if (result.Length == 11 && result[0] == '8')
 			{
-				var buider = new StringBuilder(result);
-				buider[0] = '7';
-				result = buider.ToString();
+				var builder = new StringBuilder(result);
+				builder[0] = '7';
+				result = builder.ToString();
 			}
 			return result;
 		}
