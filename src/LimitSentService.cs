@@ -56,7 +56,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 
 		private List<Guid> GetLimitedAudienceIds(string audienceIdColumnName, List<Guid> audienceIds, Guid typeId, Guid categoryId)
 		{
-			var cdbCount = (Select)new Select(_userConnection)
+			var countSelect = (Select)new Select(_userConnection)
 				.Column("mc", audienceIdColumnName)
 				.Column("lr", "MaxSendAmount")
 				.Column(Func.Count("mc", "Id")).As("SendAmount")
@@ -76,22 +76,22 @@ namespace Talneren.Sender.BpmSmsIntegration
 
 			Select select = (Select)new Select(_userConnection)
 				.Column("CountQuery", audienceIdColumnName)
-				.From(cdbCount).As("CountQuery")
+				.From(countSelect).As("CountQuery")
 				.Where("CountQuery", "MaxSendAmount").IsLessOrEqual("CountQuery", "SendAmount");
 
 
-			var limitedContacts = new List<Guid>();
+			var limitedAudienceIds = new List<Guid>();
 
 			using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection())
 			using (var reader = select.ExecuteReader(dbExecutor))
 			{
 				while (reader.Read())
 				{
-					limitedContacts.Add(reader.GetGuid(0));
+					limitedAudienceIds.Add(reader.GetGuid(0));
 				}
 			}
 
-			return limitedContacts;
+			return limitedAudienceIds;
 		}
 
 		public List<AudienceProperties> GetLimitedAudience(List<AudienceProperties> audience, Guid typeId, Guid categoryId)
@@ -129,9 +129,9 @@ namespace Talneren.Sender.BpmSmsIntegration
 			{
 				limitedAccounts.AddRange(GetLimitedAccounts(allAccountIds, typeId, categoryId));
 			}
-			List<AudienceProperties> a1 = audience.Where(x => x.ContactId != Guid.Empty && limitedContacts.Contains(x.ContactId)).ToList();
-			a1.AddRange(audience.Where(x => x.AccountId != Guid.Empty && limitedAccounts.Contains(x.AccountId)).ToList());
-			return a1;
+			List<AudienceProperties> limitedAudience = audience.Where(x => x.ContactId != Guid.Empty && limitedContacts.Contains(x.ContactId)).ToList();
+			limitedAudience.AddRange(audience.Where(x => x.AccountId != Guid.Empty && limitedAccounts.Contains(x.AccountId)).ToList());
+			return limitedAudience;
 		}
 	}
 }
