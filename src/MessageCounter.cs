@@ -64,8 +64,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 			{
 				return counter;
 			}
-			var newCounter = new MessageCounter();
-			return Counters.GetOrAdd(bulkId, newCounter);
+			return Counters.GetOrAdd(bulkId, new MessageCounter());
 		}
 	}
 }
