@@ -179,9 +179,8 @@ namespace Talneren.Sender.BpmSmsIntegration
 			}
 
 			var contactIds = new List<Guid> { contactId };
-			var template = bulk.Template;
 			var generateTexts = _macrosConstructor.ConstructTextFromTemplate(BpmConstants.Schema.Contact,
-				template, contactIds.ToArray());
+				bulk.Template, contactIds.ToArray());
 
 			var textMessage = _messageConstructor.ConstructTestTextMessage(generateTexts[contactId], bulk, phone);
 
