@@ -15,7 +15,7 @@ namespace Talneren.Sender.BpmSmsIntegration
 	public class CascadeSendService
 	{
 		private readonly UserConnection _userConnection;
-		private readonly ILog _logger = LogManager.GetLogger("SmsSenderLog");
+		private readonly ILog _logger = LogManager.GetLogger(BpmConstants.Logger);
 		private readonly SmsSender _smsSender;
 
 		public CascadeSendService(UserConnection userConnection, INotificationChannel notificationChannel)
